@@ -60,6 +60,10 @@ public static partial class TaskbarProgress
         return list;
     }
 
+    // 작업 표시줄 목록의 COM 클래스(CLSID_TaskbarList) — ITaskbarList3 를 낸다
+    [ComImport, Guid("56FDF344-FD6D-11d0-958A-006097C9A090"), ClassInterface(ClassInterfaceType.None)]
+    class TaskbarListClass { }
+
     [ComImport, Guid("ea1afb91-9e28-4b86-90e9-9e9f8a5eefaf"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface ITaskbarList3
     {

@@ -332,7 +332,7 @@ public sealed partial class MainWindow : Window
             || Shell.Updates.Phase != "ready" || (_screen?.Busy ?? false) || !minimized) return;
         SaveWindow();
         _screen?.Close();
-        Shell.Updates.ApplyNow(restart: true);
+        Shell.Updates.ApplyNow(minimized: true);
     }
 
     /// <summary>조용히 업데이트했음을 2초 뒤 작업 표시줄 배지와 트레이에 남긴다.</summary>
