@@ -302,6 +302,7 @@ public sealed class WebScreen
                     made?["ok"]?.GetValue<bool>() == true
                         ? (attention > 0 ? $"확인할 것 {attention}건 · 앱을 열어 판정하십시오" : "확인할 것 없음 · PDF를 엽니다")
                         : "앱을 열어 확인하십시오.");
+                if (made?["ok"]?.GetValue<bool>() == true && attention == 0) ShowPdf();
             }
         }
     }
