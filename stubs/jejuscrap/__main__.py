@@ -24,7 +24,7 @@ DATA = os.path.join(HOME, "data")
 SCRAP = os.path.join(HOME, "scrap")
 
 _out = threading.Lock()
-_store = threading.Lock()
+_store = threading.RLock()  # a day's file is read and written under it, so no read meets a half-written file
 _running = {}       # request id -> the event its cancel sets
 
 
@@ -52,14 +52,14 @@ def day_of(request):
 
 def load(day):
     try:
-        with open(os.path.join(SCRAP, day + ".json"), encoding="utf-8") as f:
+        with _store, open(os.path.join(SCRAP, day + ".json"), encoding="utf-8") as f:
             return json.load(f)
     except FileNotFoundError:
         return {"articles": [], "why": []}
 
 
 def save(day, kept):
-    with open(os.path.join(SCRAP, day + ".json"), "w", encoding="utf-8") as f:
+    with _store, open(os.path.join(SCRAP, day + ".json"), "w", encoding="utf-8") as f:
         json.dump(kept, f, ensure_ascii=False, indent=1)
 
 
