@@ -9,6 +9,7 @@ import datetime
 import html.parser
 import json
 import os
+import pathlib
 import re
 import sys
 import threading
@@ -71,6 +72,13 @@ def outlets():
         return []
 
 
+def page_uri(browse):
+    """A browse that is not an absolute URL names a file under the home: its absolute file: URI."""
+    if not browse or urllib.parse.urlsplit(browse).scheme:
+        return browse
+    return pathlib.Path(HOME, browse).resolve().as_uri()
+
+
 class Links(html.parser.HTMLParser):
     """The page's links as (href, text); the one with rel="next" is the next page, not an article."""
 
@@ -107,7 +115,7 @@ def hello(request):
 def gaps(request):
     day = day_of(request)
     have = {a["outlet"] for a in load(day)["articles"]}
-    return {"gaps": [{"name": o.get("name") or o["outlet"], "outlet": o["outlet"], "browse": o.get("browse"), "first_page": 1}
+    return {"gaps": [{"name": o.get("name") or o["outlet"], "outlet": o["outlet"], "browse": page_uri(o.get("browse")), "first_page": 1}
                      for o in outlets() if o["outlet"] not in have]}
 
 
@@ -119,7 +127,7 @@ def listing(request):
     links.close()
     if not links.links:
         return {"result": {"error": f"{page}쪽에 기사 링크가 없습니다"}}
-    base = next((o.get("browse") or "" for o in outlets() if o["outlet"] == outlet), "")
+    base = page_uri(next((o.get("browse") or "" for o in outlets() if o["outlet"] == outlet), ""))
     found = {}
     for href, words in links.links:
         title = " ".join("".join(words).split())
