@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json;
@@ -117,10 +118,17 @@ public sealed class EngineClient : IDisposable
             tcs.TrySetResult(Fail("engine-exit", "엔진이 돌고 있지 않습니다", "", "앱을 다시 여십시오"));
             return tcs.Task;
         }
-        lock (this._writeLock)
+        try
         {
-            this._proc.StandardInput.WriteLine(msg.ToJsonString());
-            this._proc.StandardInput.Flush();
+            lock (this._writeLock)
+            {
+                this._proc.StandardInput.WriteLine(msg.ToJsonString());
+                this._proc.StandardInput.Flush();
+            }
+        }
+        catch (IOException)
+        {
+            tcs.TrySetResult(Fail("engine-exit", "엔진이 돌고 있지 않습니다", "", "앱을 다시 여십시오"));
         }
         return tcs.Task;
     }
@@ -158,10 +166,11 @@ public sealed class EngineClient : IDisposable
                 continue;
             var id = msg["id"]?.ToString();
             var ev = msg["event"]?.ToString();
+            // a listener's own fault stays with it: the loop goes on reading the replies
             if (ev == "progress" && id is not null && this._progress.TryGetValue(id, out var onProgress))
-                onProgress(msg);
+                try { onProgress(msg); } catch { }
             else if (ev == "changed")
-                this.Changed?.Invoke(msg);
+                try { this.Changed?.Invoke(msg); } catch { }
             else if (ev is null && id is not null && this._pending.TryRemove(id, out var tcs))
             {
                 this._progress.TryRemove(id, out _);
@@ -207,5 +216,7 @@ public sealed class EngineClient : IDisposable
             }
         }
         catch { }
+        this._proc?.Dispose();
+        this._proc = null;
     }
 }

@@ -137,6 +137,27 @@ public class EngineClientTests
     }
 
     [Fact]
+    public async Task AThrowingListenerDoesNotStopTheReplies()
+    {
+        using var engine = new EngineClient();
+        Assert.True(await engine.StartAsync(Script("""
+            for line in sys.stdin:
+                r = json.loads(line)
+                print(json.dumps({'id': r['id'], 'event': 'progress'}), flush=True)
+                print(json.dumps({'event': 'changed'}), flush=True)
+                print(json.dumps({'id': r['id'], 'ok': True}), flush=True)
+            """)));
+        engine.Changed += _ => throw new InvalidOperationException("listener");
+
+        var first = await engine.RequestAsync("make", null, _ => throw new InvalidOperationException("progress"))
+            .WaitAsync(TimeSpan.FromSeconds(10));
+        var second = await engine.RequestAsync("days").WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.True(first["ok"]!.GetValue<bool>());
+        Assert.True(second["ok"]!.GetValue<bool>());
+    }
+
+    [Fact]
     public void ErrorTextLeavesEmptyPartsOut()
     {
         Assert.Equal("엔진이 멈췄습니다. 앱을 다시 여십시오.",

@@ -512,6 +512,8 @@ public sealed class WebScreen
         });
 
         var gaps = await App.Engine.RequestAsync("gaps", new JsonObject { ["day"] = day }, null, true);
+        if (gaps["ok"]?.GetValue<bool>() != true)
+            return gaps;
         var lh = gaps["gaps"] as JsonArray ?? new JsonArray();
         var targets = lh.OfType<JsonObject>().Where(g => g["browse"] != null).ToList();
 

@@ -132,6 +132,7 @@ public static class Updates
     {
         Version = update.TargetFullRelease.Version.ToString();
         _started = DateTime.Now;
+        Took = null;
         Set("downloading", "새 버전 " + Version + "을 받는 중…");
         await _manager!.DownloadUpdatesAsync(update, p => { Percent = p; Changed?.Invoke(); progress?.Invoke(p); }, default);
         Took = (int)(DateTime.Now - _started).TotalSeconds;
