@@ -16,8 +16,8 @@ namespace Fenmetor.Shell;
 // 엔진 응답 또는 이 클래스가 직접 만드는 응답뿐이다.
 public sealed class WebScreen
 {
-    private readonly MainWindow bu;
-    private readonly WebView2 bv;
+    private readonly MainWindow _main;
+    private readonly WebView2 _web;
 
     public const string AppHost = "app.fenmetor.example";
     public const string FilesHost = "files.fenmetor.example";     // 자료 폴더의 파일만 내준다
@@ -46,8 +46,8 @@ public sealed class WebScreen
 
     public WebScreen(MainWindow main, WebView2 web)
     {
-        bu = main;
-        bv = web;
+        _main = main;
+        _web = web;
     }
 
     private static string WebFolder =>
@@ -65,9 +65,9 @@ public sealed class WebScreen
     {
         PaintBackground();
         Exception? failed = null;
-        bv.CoreWebView2Initialized += (_, e) => failed ??= e.Exception;
-        await bv.EnsureCoreWebView2Async();
-        if (bv.CoreWebView2 is not { } core) throw failed ?? new InvalidOperationException("WebView2 가 준비되지 않았습니다");
+        _web.CoreWebView2Initialized += (_, e) => failed ??= e.Exception;
+        await _web.EnsureCoreWebView2Async();
+        if (_web.CoreWebView2 is not { } core) throw failed ?? new InvalidOperationException("WebView2 가 준비되지 않았습니다");
         _core = core;
         core.Profile.PreferredColorScheme = Theme.Web(Theme.Current);
 
@@ -100,7 +100,7 @@ public sealed class WebScreen
         App.Engine.Exited += OnEngineExited;               // 종료되면 화면에 알린다
         Updates.Changed += OnUpdate;                       // 새 버전 상태가 바뀌면 화면에 알린다
 
-        core.NavigationCompleted += (_, __) => bu.HideCover();
+        core.NavigationCompleted += (_, __) => _main.HideCover();
 
         var args = new List<string>();
         if (day is not null) args.Add("day=" + Uri.EscapeDataString(day));
@@ -147,8 +147,8 @@ public sealed class WebScreen
 
     private void Send(string json)
     {
-        if (bu.DispatcherQueue.HasThreadAccess) Deliver(json);
-        else bu.DispatcherQueue.TryEnqueue(() => Deliver(json));
+        if (_main.DispatcherQueue.HasThreadAccess) Deliver(json);
+        else _main.DispatcherQueue.TryEnqueue(() => Deliver(json));
     }
 
     private void Deliver(string json)
@@ -228,7 +228,7 @@ public sealed class WebScreen
             var progress = m["progress"] as JsonObject;
             m["id"] = id;
             string json = m.ToJsonString();
-            bu.DispatcherQueue.TryEnqueue(() =>
+            _main.DispatcherQueue.TryEnqueue(() =>
             {
                 if (make && progress is not null) MakeProgress(progress);
                 Deliver(json);
@@ -245,8 +245,8 @@ public sealed class WebScreen
     // 만들기 동안 작업 표시줄·트레이 — 단계 번호와 단계 안 진도로 비율을 말한다.
     private void MakeStarted()
     {
-        TaskbarProgress.Set(bu.Hwnd, TaskbarProgress.State.Indeterminate, 0);
-        bu.Tray?.Spin("FENMETOR · 만들 준비를 하는 중");
+        TaskbarProgress.Set(_main.Hwnd, TaskbarProgress.State.Indeterminate, 0);
+        _main.Tray?.Spin("FENMETOR · 만들 준비를 하는 중");
     }
 
     private void MakeProgress(JsonObject p)
@@ -255,8 +255,8 @@ public sealed class WebScreen
         int steps = Math.Max(1, (int?)p["steps"] ?? 1);
         int done = (int?)p["done"] ?? 0, total = (int?)p["total"] ?? 0;
         double fraction = (index - 1 + (total > 0 ? (double)done / total : 0.5)) / steps;
-        TaskbarProgress.Set(bu.Hwnd, TaskbarProgress.State.Normal, fraction);
-        bu.Tray?.Fill(fraction, $"FENMETOR · 만드는 중 {Math.Round(fraction * 100)}% · {p["label"]}");
+        TaskbarProgress.Set(_main.Hwnd, TaskbarProgress.State.Normal, fraction);
+        _main.Tray?.Fill(fraction, $"FENMETOR · 만드는 중 {Math.Round(fraction * 100)}% · {p["label"]}");
     }
 
     // 끝 — 표시를 치우고, 창이 뒤에 있으면 결과를 알림으로 말한다.
@@ -272,14 +272,14 @@ public sealed class WebScreen
 
         // 판은 만들어졌지만 끝 코드가 실패다 — PDF 단계에서 멈췄다.
         bool fail = !cancelled && hard && exit == 2;
-        TaskbarProgress.Set(bu.Hwnd, drop || fail ? TaskbarProgress.State.Error : TaskbarProgress.State.None, 1);
-        bu.Tray?.Idle(cancelled ? "FENMETOR · 만들기를 멈췄습니다"
+        TaskbarProgress.Set(_main.Hwnd, drop || fail ? TaskbarProgress.State.Error : TaskbarProgress.State.None, 1);
+        _main.Tray?.Idle(cancelled ? "FENMETOR · 만들기를 멈췄습니다"
             : stopped is not null ? $"FENMETOR · {stopped["무엇이"]}"
             : drop ? "FENMETOR · 만들기가 끝까지 가지 못했습니다"
             : fail ? "FENMETOR · PDF: 실패"
             : "FENMETOR · PDF가 준비됐습니다");
 
-        if (!cancelled && !bu.IsForeground)
+        if (!cancelled && !_main.IsForeground)
         {
             if (stopped is not null) Notify.Show($"FENMETOR · {stopped["무엇이"]}", $"{stopped["왜"]}. {stopped["어떻게"]}.");
             else if (drop) Notify.Show("FENMETOR · 만들기가 끝까지 가지 못했습니다", "앱을 열어 생긴 문제를 확인하십시오.");
@@ -317,9 +317,9 @@ public sealed class WebScreen
             "host.reveal" => Open(args["path"]?.ToString(), true),
             "host.stat" => Stat(args["paths"] as JsonArray),
             "host.read_lists" => await ReadListsAsync(id, args["day"]?.ToString() ?? ""),
-            "host.day" => Done(() => bu.SetOpenDay(args["day"]?.ToString())),                  // 연 면을 외운다
-            "host.go" => Done(() => bu.Go(args["page"]?.ToString() ?? "")),                    // 다른 면으로
-            "host.rail" => Done(() => bu.SetRail(args["left"]?.GetValue<double>() ?? 0, args["top"]?.GetValue<double>() ?? 0)),
+            "host.day" => Done(() => _main.SetOpenDay(args["day"]?.ToString())),                  // 연 면을 외운다
+            "host.go" => Done(() => _main.Go(args["page"]?.ToString() ?? "")),                    // 다른 면으로
+            "host.rail" => Done(() => _main.SetRail(args["left"]?.GetValue<double>() ?? 0, args["top"]?.GetValue<double>() ?? 0)),
             "host.info" => Info(),                                                             // 소개 면
             "host.pick_home" => await PickHomeAsync(),                                         // 설정 — 자료 폴더 다시 고르기
             "host.update" => UpdateState(),                                                    // 새 버전 상태
@@ -370,7 +370,7 @@ public sealed class WebScreen
         if (!IsWeb(url)) return EngineClient.Fail("bad-url", "기사 주소가 틀렸습니다", url,
             "[원문 열기]로 기본 브라우저에서 보십시오");
 
-        var view = bu.ArticleView;
+        var view = _main.ArticleView;
         if (!_articleReady)
         {
             await view.EnsureCoreWebView2Async();
@@ -411,7 +411,7 @@ public sealed class WebScreen
         static double V(JsonObject? o, string k) =>
             o?[k] is JsonValue v && v.TryGetValue(out double d) ? d : 0;
 
-        var view = bu.ArticleView;
+        var view = _main.ArticleView;
         double x = V(rect, "x"), y = V(rect, "y"), w = V(rect, "w"), h = V(rect, "h");
         if (!_articleReady || w < 40 || h < 40) { view.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed; return; }
         view.Margin = new Microsoft.UI.Xaml.Thickness(x, y, 0, 0);
@@ -423,7 +423,7 @@ public sealed class WebScreen
     // 기사 전체 창을 걷는다 — 숨기고 빈 면으로 비운다
     public void HideArticle()
     {
-        var view = bu.ArticleView;
+        var view = _main.ArticleView;
         view.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
         if (_articleReady) view.CoreWebView2?.Navigate("about:blank");
     }
@@ -485,7 +485,7 @@ public sealed class WebScreen
         if (theme is null || !Theme.Names.Contains(theme))
             return EngineClient.Fail("bad-theme", "화면 밝기를 알 수 없습니다", theme ?? "", "다크·라이트 가운데 선택하십시오");
         Settings.Set("theme", theme);
-        bu.ApplyTheme(theme);
+        _main.ApplyTheme(theme);
         if (_core is { } c) c.Profile.PreferredColorScheme = Theme.Web(theme);
         PaintBackground();
         return new JsonObject { ["ok"] = true, ["theme"] = theme };
@@ -494,8 +494,8 @@ public sealed class WebScreen
     // 웹 화면이 그려지기 전의 배경 — 어두운 테마에서 하얗게 번쩍이지 않도록
     private void PaintBackground()
     {
-        bool dark = (bu.Content as Microsoft.UI.Xaml.FrameworkElement)?.ActualTheme == Microsoft.UI.Xaml.ElementTheme.Dark;
-        bv.DefaultBackgroundColor = dark ? Windows.UI.Color.FromArgb(255, 32, 32, 32)
+        bool dark = (_main.Content as Microsoft.UI.Xaml.FrameworkElement)?.ActualTheme == Microsoft.UI.Xaml.ElementTheme.Dark;
+        _web.DefaultBackgroundColor = dark ? Windows.UI.Color.FromArgb(255, 32, 32, 32)
                                          : Windows.UI.Color.FromArgb(255, 243, 243, 243);
     }
 
@@ -521,8 +521,8 @@ public sealed class WebScreen
         var problems = new JsonArray();
         if (targets.Count > 0)
         {
-            TaskbarProgress.Set(bu.Hwnd, TaskbarProgress.State.Indeterminate, 0);
-            bu.Tray?.Spin("FENMETOR · 기사 목록을 읽는 중");
+            TaskbarProgress.Set(_main.Hwnd, TaskbarProgress.State.Indeterminate, 0);
+            _main.Tray?.Spin("FENMETOR · 기사 목록을 읽는 중");
         }
         try
         {
@@ -539,7 +539,7 @@ public sealed class WebScreen
                 {
                     note(new JsonObject { ["read"] = new JsonObject { ["name"] = name, ["page"] = page, ["index"] = n + 1, ["count"] = targets.Count } });
                     string html;
-                    try { html = await bu.Lists.ReadAsync(recipe); }
+                    try { html = await _main.Lists.ReadAsync(recipe); }
                     catch (Exception e)
                     {
                         note(new JsonObject { ["line"] = $"{name} {page}쪽을 열지 못함: {e.Message}" });
@@ -573,8 +573,8 @@ public sealed class WebScreen
         {
             if (targets.Count > 0)
             {
-                TaskbarProgress.Set(bu.Hwnd, TaskbarProgress.State.None, 0);
-                bu.Tray?.Idle("FENMETOR");
+                TaskbarProgress.Set(_main.Hwnd, TaskbarProgress.State.None, 0);
+                _main.Tray?.Idle("FENMETOR");
             }
         }
         return new JsonObject { ["ok"] = true, ["count"] = targets.Count, ["results"] = results, ["problems"] = problems };
@@ -662,7 +662,7 @@ public sealed class WebScreen
             SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.ComputerFolder,
             FileTypeFilter = { "*" }
         };
-        InitializeWithWindow.Initialize(picker, bu.Hwnd);
+        InitializeWithWindow.Initialize(picker, _main.Hwnd);
         var folder = await picker.PickSingleFolderAsync();
         if (folder is null) return new JsonObject { ["ok"] = true };   // 고르지 않고 닫았다
 
