@@ -267,11 +267,11 @@ public sealed class WebScreen
 
         int exit = (int?)result["exit"] ?? 2;
         JsonObject? stopped = result["result"]?["stopped"] as JsonObject;
-        bool hard = result["made"] != null;
-        bool drop = !cancelled && stopped == null && !hard && (result["ok"]?.GetValue<bool>() != true || exit == 2);
+        bool madeEdition = result["made"] != null;
+        bool drop = !cancelled && stopped == null && !madeEdition && (result["ok"]?.GetValue<bool>() != true || exit == 2);
 
         // 판은 만들어졌지만 끝 코드가 실패다 — PDF 단계에서 멈췄다.
-        bool fail = !cancelled && hard && exit == 2;
+        bool fail = !cancelled && madeEdition && exit == 2;
         TaskbarProgress.Set(_main.Hwnd, drop || fail ? TaskbarProgress.State.Error : TaskbarProgress.State.None, 1);
         _main.Tray?.Idle(cancelled ? "FENMETOR · 만들기를 멈췄습니다"
             : stopped is not null ? $"FENMETOR · {stopped["무엇이"]}"
@@ -514,8 +514,7 @@ public sealed class WebScreen
         var gaps = await App.Engine.RequestAsync("gaps", new JsonObject { ["day"] = day }, null, true);
         if (gaps["ok"]?.GetValue<bool>() != true)
             return gaps;
-        var lh = gaps["gaps"] as JsonArray ?? new JsonArray();
-        var targets = lh.OfType<JsonObject>().Where(g => g["browse"] != null).ToList();
+        var targets = (gaps["gaps"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Where(g => g["browse"] != null).ToList();
 
         var results = new JsonArray();
         var problems = new JsonArray();
@@ -531,15 +530,15 @@ public sealed class WebScreen
                 var target = targets[n];
                 string name = target["name"]?.ToString() ?? "";
                 string outlet = target["outlet"]?.ToString() ?? "";
-                string? recipe = target["browse"]?.ToString();     // 읽을 목록 쪽 — 다음 쪽은 엔진이 알려 준다
+                string? url = target["browse"]?.ToString();     // 읽을 목록 쪽 — 다음 쪽은 엔진이 알려 준다
                 int first = (int?)target["first_page"] ?? 1;
                 int page = first;
                 int found = 0;
-                while (recipe is not null && page < first + 70)
+                while (url is not null && page < first + 70)
                 {
                     note(new JsonObject { ["read"] = new JsonObject { ["name"] = name, ["page"] = page, ["index"] = n + 1, ["count"] = targets.Count } });
                     string html;
-                    try { html = await _main.Lists.ReadAsync(recipe); }
+                    try { html = await _main.Lists.ReadAsync(url); }
                     catch (Exception e)
                     {
                         note(new JsonObject { ["line"] = $"{name} {page}쪽을 열지 못함: {e.Message}" });
@@ -562,7 +561,7 @@ public sealed class WebScreen
                     found += (int?)r["new"] ?? 0;
                     note(new JsonObject { ["line"] = $"{name} {page}쪽: 기사 {r["found"]} · 새 기사 {r["new"]} · 가장 이른 {r["oldest"]}"
                         + ((bool?)r["capped"] == true ? " · 쪽 상한에 닿아 멈춤(범위 시작까지는 못 읽음)" : "") });
-                    recipe = r["next"]?.ToString() is { Length: > 0 } next ? next : null;
+                    url = r["next"]?.ToString() is { Length: > 0 } next ? next : null;
                     page++;
                 }
                 note(new JsonObject { ["line"] = $"→ {name} 새 기사 {found}건" });
