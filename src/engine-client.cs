@@ -13,7 +13,7 @@ namespace Fenmetor.Engine;
 
 /// The engine as one child `python -m jejuscrap serve`, talking in newline-delimited JSON over
 /// stdio: callers correlate by id, progress events fan out per request, and the spontaneous
-/// "changed" event (thesis P3) is broadcast. The UI sees only `RequestAsync` and the events —
+/// "changed" event is broadcast. The UI sees only `RequestAsync` and the events —
 /// never a process, a pipe, or an exception from the far side.
 public sealed class EngineClient : IDisposable
 {
@@ -179,7 +179,7 @@ public sealed class EngineClient : IDisposable
         }
     }
 
-    /// A failure as the window presents it (thesis P9). The code is stable so tests can pin it.
+    /// A failure as the window presents it. The code is stable so tests can pin it.
     public static JsonObject Fail(string code, string what, string why, string how) => new()
     {
         ["ok"] = false,
@@ -199,7 +199,7 @@ public sealed class EngineClient : IDisposable
         return string.Join(" ", parts.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p!.TrimEnd('.') + "."));
     }
 
-    /// The engine's own words next to the Korean ones, when it gave any (thesis P9: plain words
+    /// The engine's own words next to the Korean ones, when it gave any (plain words
     /// first, the detail one step away).
     public static string? Detail(JsonObject response) =>
         response["error"]?["detail"]?.ToString();

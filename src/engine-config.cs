@@ -6,7 +6,7 @@ using System.Text.Json;
 
 namespace Fenmetor.Engine;
 
-/// Where the engine comes from, in the order thesis P8 asks: an explicit override (a config file
+/// Where the engine comes from, in this order: an explicit override (a config file
 /// named by an environment variable) comes first; a bundled runtime next; and the user's own
 /// engine.json last.
 public sealed record EngineConfig(string Python, IReadOnlyList<string> Args, string WorkDir, string Source)
