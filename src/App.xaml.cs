@@ -43,12 +43,11 @@ public partial class App : Application
             Environment.SetEnvironmentVariable("JEJUSCRAP_HOME", dir);
         }
 
-        // WebView2 keeps its profile in %LOCALAPPDATA%\JENS\WebView2; set before any WebView2 is created.
-        var subdir = "WebView2";
+        // WebView2 keeps its profile in %LOCALAPPDATA%\FENMETOR\WebView2; set before any WebView2 is created.
         Environment.SetEnvironmentVariable(
             "WEBVIEW2_USER_DATA_FOLDER",
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                         "FENMETOR", subdir));
+                         "FENMETOR", "WebView2"));
 
         InitializeComponent();
     }
@@ -71,7 +70,7 @@ public partial class App : Application
 
         // An update that was applied quietly while the app was closed.
         var updated = Updates.TakeQuietUpdate();
-        if (Environment.GetCommandLineArgs().Contains("--minimized"))
+        if (Environment.GetCommandLineArgs().Contains(Updates.MinimizedArg))
         {
             (Main.AppWindow.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Minimize();
             if (updated is not null)
