@@ -60,7 +60,7 @@ public static class Settings
     public static double? Number(string key) =>
         double.TryParse(Get(key), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v > 0
             ? v
-            : (double?)null;
+            : null;
 
     public static void SetNumber(string key, double? value) =>
         Set(key, value is { } v ? Math.Round(v).ToString(CultureInfo.InvariantCulture) : "");
