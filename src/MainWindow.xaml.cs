@@ -105,7 +105,7 @@ public sealed partial class MainWindow : Window
         catch (Exception) { }
         if (restarting) return;
 
-        App.EnsureEngineAsync();
+        _ = App.EnsureEngineAsync();
         Go(page);
         _updateClock.Start();
     }
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window
     DispatcherQueueTimer? _badgeLater;
 
     /// <summary>화면을 처음 띄울 때 열 날짜를 정한다.</summary>
-    public void SetOpenDay(string day)
+    public void SetOpenDay(string? day)
     {
         _openDay = day;
     }

@@ -7,7 +7,7 @@ public static partial class TaskbarProgress
 {
     public enum State { None = 0, Indeterminate = 0x1, Normal = 0x2, Error = 0x4, Paused = 0x8 }
 
-    static ITaskbarList3 _list;
+    static ITaskbarList3? _list;
 
     static IntPtr _badge;
 
@@ -31,7 +31,7 @@ public static partial class TaskbarProgress
         catch (COMException) { }
     }
 
-    public static void Badge(IntPtr hwnd, string text)
+    public static void Badge(IntPtr hwnd, string? text)
     {
         try
         {
@@ -82,7 +82,7 @@ public static partial class TaskbarProgress
         void ThumbBarAddButtons(IntPtr hwnd, uint count, IntPtr buttons);
         void ThumbBarUpdateButtons(IntPtr hwnd, uint count, IntPtr buttons);
         void ThumbBarSetImageList(IntPtr hwnd, IntPtr imageList);
-        void SetOverlayIcon(IntPtr hwnd, IntPtr icon, [MarshalAs(UnmanagedType.LPWStr)] string description);
-        void SetThumbnailTooltip(IntPtr hwnd, [MarshalAs(UnmanagedType.LPWStr)] string tip);
+        void SetOverlayIcon(IntPtr hwnd, IntPtr icon, [MarshalAs(UnmanagedType.LPWStr)] string? description);
+        void SetThumbnailTooltip(IntPtr hwnd, [MarshalAs(UnmanagedType.LPWStr)] string? tip);
     }
 }
