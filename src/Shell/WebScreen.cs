@@ -317,8 +317,8 @@ public sealed class WebScreen
             "host.reveal" => Open(args["path"]?.ToString(), true),
             "host.stat" => Stat(args["paths"] as JsonArray),
             "host.read_lists" => await ReadListsAsync(id, args["day"]?.ToString() ?? ""),
-            "host.day" => Done(() => _main.SetOpenDay(args["day"]?.ToString())),                  // 연 면을 외운다
-            "host.go" => Done(() => _main.Go(args["page"]?.ToString() ?? "")),                    // 다른 면으로
+            "host.day" => Done(() => _main.SetOpenDay(args["day"]?.ToString())),               // 연 면을 외운다
+            "host.go" => Done(() => _main.Go(args["page"]?.ToString() ?? "")),                 // 다른 면으로
             "host.rail" => Done(() => _main.SetRail(args["left"]?.GetValue<double>() ?? 0, args["top"]?.GetValue<double>() ?? 0)),
             "host.info" => Info(),                                                             // 소개 면
             "host.pick_home" => await PickHomeAsync(),                                         // 설정 — 자료 폴더 다시 고르기
